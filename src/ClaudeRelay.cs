@@ -14,7 +14,7 @@ using System.Linq;
 internal static class Config
 {
     public const string Id = "8f2a6c31-4b7d-4e19-9a52-7c0d1e6b3a88";
-    public const string GatewayBase = "https://gateway.example";
+    public static string GatewayBase = "https://gateway.example";
     public static string Home;
     public static JavaScriptSerializer Json;
 
@@ -24,6 +24,8 @@ internal static class Config
         Json = new JavaScriptSerializer();
         string o = Environment.GetEnvironmentVariable("CLAUDE_RELAY_HOME");
         if (!string.IsNullOrEmpty(o)) { Home = o; }
+        o = Environment.GetEnvironmentVariable("CLAUDE_RELAY_GATEWAY");
+        if (!string.IsNullOrEmpty(o)) { GatewayBase = o; }
     }
     public static string Q(string s) { return "'" + s.Replace("'", "''") + "'"; }
     public static void Log(string s)
