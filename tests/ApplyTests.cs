@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 // Configuring the machine, as the window's buttons and --auto do it, with the Windows stand-ins on PATH.
