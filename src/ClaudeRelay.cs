@@ -108,22 +108,26 @@ internal static class Config
     {
         Directory.CreateDirectory(Home);
         string file = Path.Combine(Home, "credential.dat");
-        // 同时写一份明文备份并收紧 ACL，DPAPI 不可用时 ReadKey 从 credential.txt 读取
-        try
-        {
-            string txtBackup = Path.Combine(Home, "credential.txt");
-            File.WriteAllText(txtBackup, key, new UTF8Encoding(false));
-            RunPS("$p=" + Q(txtBackup) + "; $acl=New-Object System.Security.AccessControl.FileSecurity; $acl.SetAccessRuleProtection($true,$false); $u=[System.Security.Principal.WindowsIdentity]::GetCurrent().Name; $acl.AddAccessRule((New-Object System.Security.AccessControl.FileSystemAccessRule($u,'FullControl','Allow'))); Set-Acl -Path $p -AclObject $acl");
-        }
-        catch (Exception e) { Log("acl txt failed: " + e.Message); }
-        // DPAPI 主路径：写 credential.dat（密文）
+        string txtBackup = Path.Combine(Home, "credential.txt");
+        // DPAPI 主路径：写 credential.dat（密文），并删除旧的明文 credential.txt
         try
         {
             byte[] cipher = ProtectedData.Protect(Encoding.UTF8.GetBytes(key), null, DataProtectionScope.CurrentUser);
             string tmp = file + ".tmp"; File.WriteAllBytes(tmp, cipher);
             if (File.Exists(file)) { File.Replace(tmp, file, null); } else { File.Move(tmp, file); }
+            File.Delete(txtBackup);
         }
-        catch (Exception e) { Log("dpapi failed: " + e.Message); File.WriteAllText(Path.Combine(Home, "credential.txt"), key, new UTF8Encoding(false)); }
+        catch (Exception e)
+        {
+            Log("dpapi failed: " + e.Message);
+            // DPAPI 不可用时才写明文备份并收紧 ACL，ReadKey 从 credential.txt 读取；收紧失败则删掉明文并报错
+            try
+            {
+                File.WriteAllText(txtBackup, key, new UTF8Encoding(false));
+                RunPS("$p=" + Q(txtBackup) + "; $acl=New-Object System.Security.AccessControl.FileSecurity; $acl.SetAccessRuleProtection($true,$false); $u=[System.Security.Principal.WindowsIdentity]::GetCurrent().Name; $acl.AddAccessRule((New-Object System.Security.AccessControl.FileSystemAccessRule($u,'FullControl','Allow'))); Set-Acl -Path $p -AclObject $acl");
+            }
+            catch (Exception e2) { Log("acl txt failed: " + e2.Message); File.Delete(txtBackup); throw; }
+        }
     }
     public static string ReadKey()
     {

@@ -8,6 +8,7 @@ public class ApplyTests {
         int exit;
         relay.Program = helper;
         Assert.Equal(key, relay.Run(out exit, "--credential"));
+        Assert.False(File.Exists(Path.Combine(Config.Home, "credential.txt")));
         var profile = Config.Read(Path.Combine(relay.Dir, "data", "Claude-3p", "configLibrary", Config.Id + ".json"));
         Assert.Equal(Config.GatewayBase, profile["inferenceGatewayBaseUrl"]);
         Assert.Equal(helper, profile["inferenceCredentialHelper"]);
