@@ -48,7 +48,7 @@ internal static class Config
             catch { }
             throw new Exception("安装等待超时，请检查 Windows 安装服务后重试。");
         }
-        Task.WaitAll(new Task[] { stdout, stderr });
+        Task.WaitAll(stdout, stderr);
         if (p.ExitCode != 0)
         {
             throw new Exception("Windows 安装操作未成功：" + stderr.Result.Substring(0, Math.Min(900, stderr.Result.Length)));
@@ -196,7 +196,7 @@ internal static class Config
             if (char.IsLetterOrDigit(c)) sb.Append(c);
         }
         if (sb.Length == 0) sb.Append("user");
-        uint h = 2166136261; foreach (char c in email) { h = h ^ (uint)c; h = h * 16777619; }
+        uint h = 2166136261; foreach (char c in email) { h ^= c; h *= 16777619; }
         return sb.ToString() + "_" + (h & 0xFFFFF).ToString("x5");
     }
     public static Dictionary<string, object> Api(string path, string method, object body, string jwt, string uid)
