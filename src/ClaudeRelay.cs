@@ -95,9 +95,9 @@ internal static class Config
         var m = Read(meta); var d = Read(desk); var c = Read(cfg);
         var entries = new List<object>();
         if (m.ContainsKey("entries")) { var es = m["entries"] as object[]; if (es == null) { throw new Exception("已有配置列表格式不正确，未覆盖原配置。"); } entries.AddRange(es); }
-        bool v = false;
-        foreach (var e in entries) { var em = e as Dictionary<string, object>; if (em == null) { throw new Exception("已有配置条目格式不正确。"); } if (em.ContainsKey("id") && (string)em["id"] == Id) { v = true; } }
-        if (!v) { entries.Add(new Dictionary<string, object> { { "id", Id }, { "name", "Claude 中转站（一键配置）" } }); }
+        bool listed = false;
+        foreach (var e in entries) { var em = e as Dictionary<string, object>; if (em == null) { throw new Exception("已有配置条目格式不正确。"); } if (em.ContainsKey("id") && (string)em["id"] == Id) { listed = true; } }
+        if (!listed) { entries.Add(new Dictionary<string, object> { { "id", Id }, { "name", "Claude 中转站（一键配置）" } }); }
         string backup = Path.Combine(root, "relay-setup-backup-" + Guid.NewGuid().ToString());
         Directory.CreateDirectory(backup);
         foreach (string f in new[] { meta, desk, cfg }) { if (File.Exists(f)) { File.Copy(f, Path.Combine(backup, Path.GetFileName(f))); } }
